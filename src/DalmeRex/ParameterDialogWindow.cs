@@ -28,8 +28,8 @@ namespace DalmeRex
         private uint uintPropertyAmount = 0;
 
         /// <summary>
-        /// Cleared at the start of each download and set by the counting pass when the property
-        /// count reaches MAX_PROPERTY.
+        /// Cleared at the start of each download and set by the counting pass when it meets a
+        /// property beyond MAX_PROPERTY.
         /// </summary>
         private bool bOutOfRange = false;
 
@@ -123,15 +123,15 @@ namespace DalmeRex
                         {
                             if (xr.Name == "Property" && xr.NodeType == XmlNodeType.Element)
                             {
-                                propertyNode++;
-                                // Counting stops at MAX_PROPERTY (112). The flag tells the user
-                                // that any further properties were dropped.
+                                // Counting stops at MAX_PROPERTY (112). A further property
+                                // sets the flag, which tells the user that it and any after it
+                                // were dropped.
                                 if (propertyNode >= DalneNor.Globals.MAX_PROPERTY)
                                 {
-                                    propertyNode = DalneNor.Globals.MAX_PROPERTY;
                                     bOutOfRange = true;
                                     break;
                                 }
+                                propertyNode++;
                             }
                         }
                     }
@@ -158,7 +158,8 @@ namespace DalmeRex
 
                 string strBuffer;
 
-                while (xmlTr.Read())
+                // Each loop that reads the file stops once the counted properties are read.
+                while (propertyNode < uintPropertyAmount && xmlTr.Read())
                 {
 
                     if (xmlTr.Name == "Property_Identifiers" && xmlTr.NodeType == XmlNodeType.Element)
@@ -166,14 +167,14 @@ namespace DalmeRex
 
                         // Expecting this to have downwind nodes Property, Knx_DataPoint_Info and Conversion
 
-                        while (xmlTr.Read())
+                        while (propertyNode < uintPropertyAmount && xmlTr.Read())
                         {
                             if (xmlTr.Name == "Property" && xmlTr.NodeType == XmlNodeType.Element)
                             {
                                 // Inside each Property, the child elements must appear in a fixed
                                 // order. ReadElementString leaves the reader on the next element,
                                 // so each nested check tests the immediately following sibling.
-                                while (xmlTr.Read())
+                                while (propertyNode < uintPropertyAmount && xmlTr.Read())
                                 {
                                     if (xmlTr.Name == "DatapointTypeCode" && xmlTr.NodeType == XmlNodeType.Element)
                                     {
