@@ -47,13 +47,13 @@ namespace DalneNor.Tests
             Assert.Equal(Enumerable.Repeat((byte)0xFF, 10), Record(gd, 0));
 
             // Each KNX address field sets the error bit on its own.
-            Encode(gd, 3, "9.001", "IN", "1", "REG", "*", "1", "", "5", "7");
-            Assert.Equal(0x80 | 0x78 | 0x05, gd.byteArray[8][3]);
-            Encode(gd, 1, "9.001", "IN", "1", "REG", "*", "1", "2", "", "7");
-            Assert.Equal(0x80 | 0x10 | 0x07, gd.byteArray[8][1]);
-            Encode(gd, 2, "9.001", "IN", "1", "REG", "*", "1", "2", "5", "");
-            Assert.Equal(0x80 | 0x15, gd.byteArray[8][2]);
-            Assert.Equal(0xFF, gd.byteArray[9][2]);
+            Encode(gd, 1, "9.001", "IN", "1", "REG", "*", "1", "", "5", "7");
+            Assert.Equal(0x80 | 0x78 | 0x05, gd.byteArray[8][1]);
+            Encode(gd, 2, "9.001", "IN", "1", "REG", "*", "1", "2", "", "7");
+            Assert.Equal(0x80 | 0x10 | 0x07, gd.byteArray[8][2]);
+            Encode(gd, 3, "9.001", "IN", "1", "REG", "*", "1", "2", "5", "");
+            Assert.Equal(0x80 | 0x15, gd.byteArray[8][3]);
+            Assert.Equal(0xFF, gd.byteArray[9][3]);
         }
 
         [Fact]
