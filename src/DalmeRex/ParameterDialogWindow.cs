@@ -261,20 +261,19 @@ namespace DalmeRex
                                                                     return false;
                                                                 }
                                                             }
-                                                            if (xmlTr.EOF)
-                                                            {
-                                                                MessageBox.Show("Error : PCO_Conversion_Rule tag not found.", "Data extraction error", MessageBoxButton.OK, MessageBoxImage.Error);
-                                                                return false;
-                                                            }
-
+                                                        }
+                                                        if (xmlTr.EOF)
+                                                        {
+                                                            MessageBox.Show("Error : PCO_Conversion_Rule tag not found.", "Data extraction error", MessageBoxButton.OK, MessageBoxImage.Error);
+                                                            return false;
                                                         }
                                                         break;
                                                     }
-                                                    if (xmlTr.EOF)
-                                                    {
-                                                        MessageBox.Show("Error : PCO_VariableType tag not found.", "Data extraction error", MessageBoxButton.OK, MessageBoxImage.Error);
-                                                        return false;
-                                                    }
+                                                }
+                                                if (xmlTr.EOF)
+                                                {
+                                                    MessageBox.Show("Error : PCO_VariableType tag not found.", "Data extraction error", MessageBoxButton.OK, MessageBoxImage.Error);
+                                                    return false;
                                                 }
 
                                             }
@@ -290,12 +289,11 @@ namespace DalmeRex
                                             return false;
                                         }
                                     }
-                                    if (xmlTr.EOF)
-                                    {
-                                        MessageBox.Show("Error : DatapointTypeCode tag not found.", "Data extraction error", MessageBoxButton.OK, MessageBoxImage.Error);
-                                        return false;
-                                    }
-
+                                }
+                                if (xmlTr.EOF)
+                                {
+                                    MessageBox.Show("Error : DatapointTypeCode tag not found.", "Data extraction error", MessageBoxButton.OK, MessageBoxImage.Error);
+                                    return false;
                                 }
 
                             }
