@@ -335,6 +335,14 @@ namespace DalmeRex
                 MessageBox.Show(ex.Message, "XML file", MessageBoxButton.OK, MessageBoxImage.Error);
                 ResultsWriteLine(ex.Message);
             }
+            finally
+            {
+                // Early returns and exceptions also release the file.
+                if (xr != null)
+                    xr.Close();
+                if (xmlTr != null)
+                    xmlTr.Close();
+            }
             return bRet;
         }
 
@@ -418,10 +426,10 @@ namespace DalmeRex
                                                writeAddress, bnoProps, null, WriteOptions.Verify);
             }
 
-            catch (Exception)
+            catch (Exception ex)
             {
-                // The exception is swallowed here, so the caller sees only false and its message
-                // is not logged.
+                // The caller sees only false, so the cause is logged here.
+                ResultsWriteLine(ex.Message);
                 return false;
             }
 
