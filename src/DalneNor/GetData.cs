@@ -12,7 +12,7 @@ namespace DalneNor
     {
         // Start with 10 arrays - one for each property - each with 112 elements
         // length of each array set by Globals.MAX_PROPERTY
-        internal byte[][] byteArray = new byte[10][];
+        internal byte[][] byteArray = new byte[Globals.PROPERTY_LENGTH][];
 
         /* The 112 Kbus Property fields are grouped in 10 byte wide sections
          * Array element & property assigment for a line is as follows -
@@ -53,8 +53,8 @@ namespace DalneNor
             // absent.
             if (dptc.Equals("")) // No Datapoint Typecode - set to an invalid value
             {
-                byteArray[0][line] = 0xFF;
-                byteArray[1][line] = 0xFF;
+                byteArray[Globals.DPTC__ARRAY_INDEX_MSB][line] = 0xFF;
+                byteArray[Globals.DPTC__ARRAY_INDEX_LSB][line] = 0xFF;
                 return;
             }
 
@@ -72,8 +72,8 @@ namespace DalneNor
             UInt32 dataPointTypeSub = UInt32.Parse(strSub);
 
             // Each array has a 2nd dimension which is the line number counting from zero
-            byteArray[0][line] = (byte)dataPointTypeMain;
-            byteArray[1][line] = (byte)dataPointTypeSub;
+            byteArray[Globals.DPTC__ARRAY_INDEX_MSB][line] = (byte)dataPointTypeMain;
+            byteArray[Globals.DPTC__ARRAY_INDEX_LSB][line] = (byte)dataPointTypeSub;
         }
 
         internal void GetDataPointDirection(string dpd, int line)
@@ -82,27 +82,27 @@ namespace DalneNor
             // sensitive, so "in" is stored as 0xFF.
             if (dpd.Equals("")) // No Datapoint Direction - set to an invalid value
             {
-                byteArray[2][line] = 0xFF;
+                byteArray[Globals.DPD__ARRAY_INDEX][line] = 0xFF;
                 return;
             }
 
             // Use a default there is a parse error
             if (dpd == "IN")
-                byteArray[2][line] = 0;
+                byteArray[Globals.DPD__ARRAY_INDEX][line] = 0;
             else if (dpd == "OUT")
-                byteArray[2][line] = 1;
+                byteArray[Globals.DPD__ARRAY_INDEX][line] = 1;
             else if (dpd == "IN/OUT")
-                byteArray[2][line] = 2;
+                byteArray[Globals.DPD__ARRAY_INDEX][line] = 2;
             else
-                byteArray[2][line] = 0xFF;
+                byteArray[Globals.DPD__ARRAY_INDEX][line] = 0xFF;
         }
 
         internal void GetPCOVariableIndex(string pvi, int line)
         {
             if (pvi.Equals("")) // No Variable Index - set to an invalid value
             {
-                byteArray[3][line] = 0xFF;
-                byteArray[4][line] = 0xFF;
+                byteArray[Globals.PCO_VI__ARRAY_INDEX_MSB][line] = 0xFF;
+                byteArray[Globals.PCO_VI__ARRAY_INDEX_LSB][line] = 0xFF;
                 return;
             }
 
@@ -115,16 +115,16 @@ namespace DalneNor
 
             if (pco_VariableIndex < 0x100)
             {
-                byteArray[3][line] = 0;
-                byteArray[4][line] = (byte)pco_VariableIndex;
+                byteArray[Globals.PCO_VI__ARRAY_INDEX_MSB][line] = 0;
+                byteArray[Globals.PCO_VI__ARRAY_INDEX_LSB][line] = (byte)pco_VariableIndex;
             }
             else
             {
                 // This is integer division, so msb is the high byte and the subtraction leaves the
                 // low byte (value % 256).
                 UInt32 msb = pco_VariableIndex / 256;
-                byteArray[3][line] = (byte)msb;
-                byteArray[4][line] = (byte)(pco_VariableIndex - (msb * 256));
+                byteArray[Globals.PCO_VI__ARRAY_INDEX_MSB][line] = (byte)msb;
+                byteArray[Globals.PCO_VI__ARRAY_INDEX_LSB][line] = (byte)(pco_VariableIndex - (msb * 256));
             }
         }
 
@@ -135,17 +135,17 @@ namespace DalneNor
         {
             if (pdt.Equals("")) // No Variable type - set to an invalid value
             {
-                byteArray[5][line] = 0xFF;
+                byteArray[Globals.PCO_VT__ARRAY_INDEX][line] = 0xFF;
                 return;
             }
 
             // Use a default there is a parse error
             if (pdt == "REG")
-                byteArray[5][line] = 0;
+                byteArray[Globals.PCO_VT__ARRAY_INDEX][line] = 0;
             else if (pdt == "COIL")
-                byteArray[5][line] = 2;
+                byteArray[Globals.PCO_VT__ARRAY_INDEX][line] = 2;
             else
-                byteArray[5][line] = 0xFF;
+                byteArray[Globals.PCO_VT__ARRAY_INDEX][line] = 0xFF;
         }
 
         internal void GetPCOConversionRule(string pcr, int line)
@@ -153,21 +153,21 @@ namespace DalneNor
 
             if (pcr.Equals(""))
             {
-                byteArray[6][line] = 0xFF;
+                byteArray[Globals.PCO_CR__ARRAY_INDEX][line] = 0xFF;
                 return;
             }
 
             // Conversion rule codes follow the operator: * is 0, / is 1, + is 2, - is 3.
             if (pcr == "*")
-                byteArray[6][line] = 0;
+                byteArray[Globals.PCO_CR__ARRAY_INDEX][line] = 0;
             else if (pcr == "/")
-                byteArray[6][line] = 1;
+                byteArray[Globals.PCO_CR__ARRAY_INDEX][line] = 1;
             else if (pcr == "+")
-                byteArray[6][line] = 2;
+                byteArray[Globals.PCO_CR__ARRAY_INDEX][line] = 2;
             else if (pcr == "-")
-                byteArray[6][line] = 3;
+                byteArray[Globals.PCO_CR__ARRAY_INDEX][line] = 3;
             else
-                byteArray[6][line] = 0xFF;
+                byteArray[Globals.PCO_CR__ARRAY_INDEX][line] = 0xFF;
         }
 
         internal void GetPCOConversionScale(string pcs, int line)
@@ -175,7 +175,7 @@ namespace DalneNor
 
             if (pcs.Equals(""))
             {
-                byteArray[7][line] = 0xFF;
+                byteArray[Globals.PCO_CS__ARRAY_INDEX][line] = 0xFF;
                 return;
             }
 
@@ -183,7 +183,7 @@ namespace DalneNor
             // failure.
             byte pco_ConversionScale = byte.Parse(pcs);
 
-            byteArray[7][line] = pco_ConversionScale;
+            byteArray[Globals.PCO_CS__ARRAY_INDEX][line] = pco_ConversionScale;
         }
 
         /// <summary>
@@ -198,7 +198,7 @@ namespace DalneNor
             {
                 // The invalid line value sets all four line bits (3 to 6), which is 15 shifted
                 // left by 3.
-                byteArray[8][line] = 0b1111000;
+                byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line] = Globals.KNX_DPLA_POS;
                 SetKdpError(line);
                 return;
             }
@@ -207,11 +207,11 @@ namespace DalneNor
 
             // Line 15 is accepted and encodes the same as the invalid marker. Only the error bit
             // tells the two apart.
-            if (knxDatapointLineAddress <= 15)
-                byteArray[8][line] = (byte)(knxDatapointLineAddress <<= 3);
+            if (knxDatapointLineAddress <= Globals.KNX_DP_LA_MAX)
+                byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line] = (byte)(knxDatapointLineAddress <<= 3);
             else
             {
-                byteArray[8][line] = 0b1111000; // Set an default invalid address value
+                byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line] = Globals.KNX_DPLA_POS; // Set an default invalid address value
                 SetKdpError(line);
             }
         }
@@ -224,7 +224,7 @@ namespace DalneNor
         {
             if (kdpga.Equals(""))
             {
-                byteArray[8][line] |= 0b111;
+                byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line] |= Globals.KNX_DPGA_POS;
                 SetKdpError(line);
                 return;
             }
@@ -232,11 +232,11 @@ namespace DalneNor
             byte knxDatapointGroupAddress = byte.Parse(kdpga);
 
             // A group of 5 with line 2 gives (2 << 3) | 5 = 21, which is 0x15.
-            if (knxDatapointGroupAddress <= 7)
-                byteArray[8][line] |= knxDatapointGroupAddress;
+            if (knxDatapointGroupAddress <= Globals.KNX_DP_GA_MAX)
+                byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line] |= knxDatapointGroupAddress;
             else
             {
-                byteArray[8][line] |= 0b111; // Set an default invalid address value
+                byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line] |= Globals.KNX_DPGA_POS; // Set an default invalid address value
                 SetKdpError(line);
             }
         }
@@ -245,7 +245,7 @@ namespace DalneNor
         {
             if (kdpzfa.Equals(""))
             {
-                byteArray[9][line] = 0xFF;
+                byteArray[Globals.KNX_DPZFA__ARRAY_INDEX][line] = 0xFF;
                 SetKdpError(line);
                 return;
             }
@@ -254,11 +254,11 @@ namespace DalneNor
             // 65535 and flag them instead of throwing.
             ushort knxDatapointZFieldAddress = ushort.Parse(kdpzfa);
 
-            if (knxDatapointZFieldAddress <= 0xFF)
-                byteArray[9][line] = (byte)knxDatapointZFieldAddress;
+            if (knxDatapointZFieldAddress <= Globals.KNX_DP_ZFA_MAX)
+                byteArray[Globals.KNX_DPZFA__ARRAY_INDEX][line] = (byte)knxDatapointZFieldAddress;
             else
             {
-                byteArray[9][line] = 0xFF; // Reset this to an invalid address
+                byteArray[Globals.KNX_DPZFA__ARRAY_INDEX][line] = 0xFF; // Reset this to an invalid address
                 SetKdpError(line);
             }
         }
@@ -269,14 +269,14 @@ namespace DalneNor
         /// </summary>
         internal void SetKdpError(int line)
         {
-            byte z = byteArray[8][line];
-            byteArray[8][line] = (byte)(z | Globals.KNX_DPER_POS);
+            byte z = byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line];
+            byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line] = (byte)(z | Globals.KNX_DPER_POS);
         }
 
         private void ResetKdpError(int line)
         {
-            byteArray[8][line] = 0;
-            byteArray[9][line] = 0;
+            byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line] = 0;
+            byteArray[Globals.KNX_DPZFA__ARRAY_INDEX][line] = 0;
         }
     }
 }
