@@ -208,7 +208,7 @@ namespace DalneNor
             // Line 15 is accepted and encodes the same as the invalid marker. Only the error bit
             // tells the two apart.
             if (knxDatapointLineAddress <= Globals.KNX_DP_LA_MAX)
-                byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line] = (byte)(knxDatapointLineAddress <<= 3);
+                byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line] = (byte)(knxDatapointLineAddress << 3);
             else
             {
                 byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line] = Globals.KNX_DPLA_POS; // Set an default invalid address value
@@ -269,8 +269,7 @@ namespace DalneNor
         /// </summary>
         internal void SetKdpError(int line)
         {
-            byte z = byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line];
-            byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line] = (byte)(z | Globals.KNX_DPER_POS);
+            byteArray[Globals.KNX_DPLAGA__ARRAY_INDEX][line] |= Globals.KNX_DPER_POS;
         }
 
         private void ResetKdpError(int line)
