@@ -419,8 +419,7 @@ namespace DalmeRex
                 // enter the number of properties for GUI to verify later
                 byte[] bnoProps = new byte[1];
                 // The count is at most 112, so it fits in a byte without truncation.
-                byte bInt = (byte)uintPropertyAmount;
-                bnoProps[0] = bInt;
+                bnoProps[0] = (byte)uintPropertyAmount;
 
                 deviceManager.WriteMemory(ResourceAddressSpace.Data,
                                                writeAddress, bnoProps, null, WriteOptions.Verify);
@@ -595,7 +594,7 @@ namespace DalmeRex
             XmlDocument deviceCompare = app.DeviceCompare;
             IXmlNamespaceResolver res = this.Device.Root.NamespaceResolver;
             // The knx prefix is resolved through the device root's namespace resolver.
-            XPathNodeIterator xpit = deviceCompare.CreateNavigator().Select(string.Format("//knx:ExcludeMemory"), res);
+            XPathNodeIterator xpit = deviceCompare.CreateNavigator().Select("//knx:ExcludeMemory", res);
             while (xpit.MoveNext())
             {
                 if (xpit.Current != null)
