@@ -441,7 +441,7 @@ namespace DalmeRex
             bOutOfRange = false;
 
             // Only an explicit No aborts. Closing the box some other way counts as consent.
-            if (System.Windows.MessageBoxResult.No == MessageBox.Show("Are you sure you want to download data ?", "Confirmation request", MessageBoxButton.YesNo, MessageBoxImage.Hand))
+            if (MessageBoxResult.No == MessageBox.Show("Are you sure you want to download data ?", "Confirmation request", MessageBoxButton.YesNo, MessageBoxImage.Hand))
             {
                 labelStatus.Text = "Procedure aborted.";
                 return;
@@ -449,7 +449,7 @@ namespace DalmeRex
 
             // The wait cursor is cleared in the finally block, so early returns and exceptions
             // also restore it.
-            Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
+            Mouse.OverrideCursor = Cursors.Wait;
 
             try
             {
@@ -569,8 +569,8 @@ namespace DalmeRex
     /// <summary>
     /// Declares the general-properties capability for this plugin class.
     /// </summary>
-    [Knx.Ets.Sdk.PlugIn.UiPlugInInfoAttribute(Knx.Ets.Sdk.PlugIn.UiPlugInCapabilities.GeneralProperties)]
-    public class ParameterDialogPluginDemo : Knx.Ets.Sdk.PlugIn.UiParameterPluginBase
+    [UiPlugInInfo(UiPlugInCapabilities.GeneralProperties)]
+    public class ParameterDialogPluginDemo : UiParameterPluginBase
     {
 
         public ParameterDialogPluginDemo(Device device, object context)
@@ -579,7 +579,7 @@ namespace DalmeRex
 
         }
 
-        protected override System.Windows.Window CreatePluginWindow()
+        protected override Window CreatePluginWindow()
         {
             return new ParameterDialogWindow(this);
         }
